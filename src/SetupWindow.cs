@@ -382,7 +382,7 @@ namespace ValleTia
                 // Only a folder matching this prefix and a 32-character GUID suffix is deleted
                 // recursively; anything else is left alone. All errors are swallowed, so cleanup
                 // never hides the install result.
-                string owned = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\') + @"\Vivendo-de-Cripto-Setup-";
+                string owned = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\') + @"\Velsaza-de-Cripto-Setup-";
                 string full = Path.GetFullPath(temporaryDirectory);
                 if (full.StartsWith(owned, StringComparison.OrdinalIgnoreCase) && Path.GetFileName(full).Length == "Velsaza-de-Cripto-Setup-".Length + 32)
                     Directory.Delete(full, true);
