@@ -283,7 +283,12 @@ namespace ValleTia
                 MessageBox.Show(this, error is IOException || error is InvalidDataException
                     ? error.Message : "Não foi possível concluir a instalação. Confira a pasta e tente novamente.", "Velsaza de Cripto", MessageBoxButton.OK, MessageBoxImage.Hand);
                 // Returns to the welcome page by setting visibility directly. ShowPage is not used
-                // here, so done stays false and the primary button keeps starting an install.
+                // here, so done stays false and the primary button keeps starting an install. The
+                // installing page is reset too, so a retry shows the extraction progress again.
+                status.Text = "Preparando os arquivos do aplicativo…";
+                progress.IsIndeterminate = false;
+                progress.Value = 0;
+                progressText.Text = "0%";
                 welcome.Visibility = Visibility.Visible;
                 installing.Visibility = Visibility.Collapsed;
                 primary.Visibility = Visibility.Visible;
