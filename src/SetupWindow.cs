@@ -281,7 +281,7 @@ namespace ValleTia
                 // Only IOException and InvalidDataException messages are written for the user
                 // here; any other exception gets a generic text.
                 MessageBox.Show(this, error is IOException || error is InvalidDataException
-                    ? error.Message : "Não foi possível concluir a instalação. Confira a pasta e tente novamente.", "Velsaza de Cripto", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    ? error.Message : "Não foi possível concluir a instalação. Confira a pasta e tente novamente.", "Velsaza de Cripto", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Returns to the welcome page by setting visibility directly. ShowPage is not used
                 // here, so done stays false and the primary button keeps starting an install. The
                 // installing page is reset too, so a retry shows the extraction progress again.
